@@ -50,8 +50,8 @@ namespace Cyvebex
 تعذر التحقق من توقيع التحديث. لم نغيّر التطبيق.|The update signature could not be verified. Your app is unchanged.
 حجم ملف التحديث غير مطابق.|The update file size does not match.
 لم يطابق ملف التحديث النسخة الموثوقة. لم نغيّر التطبيق.|The update file did not match the trusted release. Your app is unchanged.
-تم تطوير التطبيق من قبل فريق رؤية الألوان|Developed by the Brightleaf team
-زيارة متجر رؤية الألوان|Visit the Brightleaf store
+تم تطوير التطبيق من قبل فريق نجمة الشمال|Developed by the Brightleaf team
+زيارة متجر نجمة الشمال|Visit the Brightleaf store
 الحركة والتفاعل|Motion and interaction
 أوقف الأنيميشن|Turn off animations
 يوقف الحركات الجديدة للأيقونات والأزرار والتنقل. حركة تبديل الوضع الليلي والنهاري تبقى كما هي.|Turns off the new icon, button and navigation animations. The existing light and dark mode transition stays unchanged.

@@ -48,7 +48,7 @@ public static class Disk {
 	/// The separator in the prefix test keeps C:\data2 from counting as under C:\data, while a path
 	/// equal to the root counts as under it.
 	/// </summary>
-	public static bool Under(string p,string root){ p=Full(p); root=Full(root); return p.Equals(root,StringComparison.OrdinalIgnoreCase)||p.StartsWith(root+@"\",StringComparison.OrdinalIgnoreCase); }
+	public static bool Under(string p,string root){ p=Full(p); root=Full(root); return p.Equals(root,StringComparison.OrdinalIgnoreCase)||p.StartsWith(root+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase); }
 	/// <summary>
 	/// Shares read, write and delete so that files other processes hold open can still be hashed.
 	/// </summary>
