@@ -4,7 +4,8 @@
  * and libkernel32.so beside the test assemblies and holds only the calls the program reaches
  * here: a folder's custom icon is the IconResource line of its desktop.ini, the stock folder icon
  * is the blank folder.ico shipped beside this library, and an HICON is a libgdiplus image, the
- * form Mono's System.Drawing takes one in. Strings from .NET arrive as UTF-16.
+ * form Mono's System.Drawing takes one in. Strings from .NET arrive as UTF-16. link.c, built into
+ * the same library, holds the shell's link object.
  */
 #define _GNU_SOURCE
 #include <dlfcn.h>
@@ -32,7 +33,7 @@ typedef struct { void *Handle; int32_t Index; uint32_t Attributes; wchar Display
 typedef struct { uint32_t Size; void *Handle; int32_t SystemIndex, Index; wchar Path[260]; } StockInfo;
 
 /* Converts between UTF-16LE and UTF-8; the result is malloc'd and NUL-terminated. */
-static char *convert(const char *to, const char *from, const char *in, size_t length, size_t *out_length) {
+char *convert(const char *to, const char *from, const char *in, size_t length, size_t *out_length) {
 	iconv_t cd = iconv_open(to, from);
 	size_t room = length * 2 + 4, left = room;
 	char *out = calloc(room, 1), *cursor = out, *source = (char *)in;
@@ -41,11 +42,11 @@ static char *convert(const char *to, const char *from, const char *in, size_t le
 	if (out_length) *out_length = room - left;
 	return out;
 }
-static char *narrow(const wchar *text) {
+char *narrow(const wchar *text) {
 	size_t n = 0; while (text[n]) n++;
 	return convert("UTF-8", "UTF-16LE", (const char *)text, n * 2, NULL);
 }
-static void widen(const char *text, wchar *target, size_t capacity) {
+void widen(const char *text, wchar *target, size_t capacity) {
 	size_t n; char *wide = convert("UTF-16LE", "UTF-8", text, strlen(text), &n);
 	if (n / 2 >= capacity) n = (capacity - 1) * 2;
 	memcpy(target, wide, n); target[n / 2] = 0; free(wide);
