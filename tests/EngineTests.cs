@@ -94,10 +94,10 @@ public class EngineTests {
 			s.Engine.RemoveRoot(second); Assert.DoesNotContain(second,s.Engine.Config.Roots);
 			Assert.Throws<IOException>(()=>s.Engine.AddRoot(s.Folder("الصور")));
 			Assert.Throws<IOException>(()=>s.Engine.AddRoot(Path.Combine(s.Root,"missing")));
-			var excluded=Path.Combine(s.Input,"excluded.jpg");
-			s.Engine.AddExclusion(excluded); File.WriteAllText(excluded,"x");
+			s.Engine.AddExclusion(s.Input);
+			var excluded=s.Write("excluded.jpg","x");
 			Assert.Throws<IOException>(()=>s.Engine.Move(excluded,"الصور"));
-			s.Engine.RemoveExclusion(excluded);
+			s.Engine.RemoveExclusion(s.Input);
 			s.Engine.Move(excluded,"الصور");
 			Assert.False(File.Exists(excluded));
 		}
