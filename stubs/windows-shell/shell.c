@@ -91,7 +91,8 @@ int SHGetSetFolderCustomSettings(FolderSettings *settings, const wchar *path, ui
 	if (!*icon && access(file, F_OK) != 0) { free(icon); return S_OK; }
 	char *text = read_ini(file), *copy = strdup(text), *save = NULL, entry[4400] = "";
 	if (*icon) snprintf(entry, sizeof entry, "IconResource=%s,%d\r\n", icon, settings->IconIndex);
-	size_t room = strlen(text) + strlen(entry) + 32; char *out = calloc(room, 1);
+	/* Every line may gain a CR, and the section header may be added. */
+	size_t room = 2 * strlen(text) + strlen(entry) + 32; char *out = calloc(room, 1);
 	int shell = 0, done = 0;
 	for (char *line = strtok_r(copy, "\r\n", &save); line; line = strtok_r(NULL, "\r\n", &save)) {
 		char *trim = line; while (*trim == ' ' || *trim == '\t') trim++;
@@ -156,7 +157,7 @@ static void *load_icon(const char *path) {
 		uint32_t length = best[8] | best[9] << 8 | best[10] << 16 | (uint32_t)best[11] << 24;
 		uint32_t offset = best[12] | best[13] << 8 | best[14] << 16 | (uint32_t)best[15] << 24;
 		unsigned char *data = malloc(length ? length : 1);
-		if (best_size > 0 && fseek(f, offset, SEEK_SET) == 0 && fread(data, 1, length, f) == length && length > 8 && !memcmp(data, "\x89PNG", 4)) {
+		if (data && best_size > 0 && fseek(f, offset, SEEK_SET) == 0 && fread(data, 1, length, f) == length && length > 8 && !memcmp(data, "\x89PNG", 4)) {
 			strcpy(frame, "/tmp/windows-shell-XXXXXX");
 			int fd = mkstemp(frame);
 			if (fd < 0 || write(fd, data, length) != (ssize_t)length) *frame = 0;
