@@ -3,8 +3,6 @@
 extern alias setup;
 using System;
 using System.IO;
-using System.Linq;
-using Cyvebex;
 using Xunit;
 using Package = setup::CyvebexSetup.Package;
 
