@@ -396,9 +396,9 @@ namespace Cyvebex
             }
         }
         /// <summary>
-        /// An exact case-insensitive match with an existing root returns without saving; otherwise
-        /// the normalized path is stored and Restart rebuilds the watchers so the new root is
-        /// watched at once.
+        /// A case-insensitive match of the normalized path with an existing root returns without
+        /// saving; otherwise the normalized path is stored and Restart rebuilds the watchers so the
+        /// new root is watched at once.
         /// </summary>
         public void AddRoot(string p)
         {
@@ -407,7 +407,7 @@ namespace Cyvebex
             {
                 Monitor.Enter(Gate, ref taken);
                 ValidateFolder(p,true);
-                if(Config.Roots.Any(r=>r.Equals(p,StringComparison.OrdinalIgnoreCase)))return;
+                if(Config.Roots.Any(r=>r.Equals(Disk.Full(p),StringComparison.OrdinalIgnoreCase)))return;
                 Config.Roots.Add(Disk.Full(p));Save();Restart();
             }
             finally
