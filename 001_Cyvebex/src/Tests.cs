@@ -556,8 +556,9 @@ public static class Tests{
    string tTemp=Path.Combine(reconRoot,"reconcile-tmp.crdownload");File.WriteAllText(tTemp,"tmp");
    // Run reconciliation
    e.ReconcileNowForTests();
-   // Verify processed files moved
-   foreach(string t in new[]{tImg,tVid,tDoc,tSound,tCustom}) e.Process(new Candidate{Path=t},true);
+   // Verify processed files moved: only the candidates the scan queued move, on the engine's own
+   // ticks once they have settled, so a scan that finds nothing fails here.
+   Stopwatch reconClock=Stopwatch.StartNew();while(new[]{tImg,tVid,tDoc,tSound,tCustom}.Any(File.Exists)&&reconClock.ElapsedMilliseconds<8000)Thread.Sleep(100);
    Check(File.Exists(Path.Combine(e.Config.Destinations["الصور"],"reconcile-img.png")),"reconciliation sorts dropped image");
    Check(File.Exists(Path.Combine(e.Config.Destinations["الفيديوهات"],"reconcile-vid.mp4")),"reconciliation sorts dropped video");
    Check(File.Exists(Path.Combine(e.Config.Destinations["الملفات"],"reconcile-doc.docx")),"reconciliation sorts dropped document");
