@@ -148,9 +148,10 @@ namespace Cyvebex
 
         /// <summary>
         /// Sets the base value to the target before starting the clock, so the property keeps the
-        /// target when FillBehavior.Stop releases the animation. The Completed handler acts only if
-        /// its own Track is still listed, so a replaced or stopped animation finishing late changes
-        /// nothing.
+        /// target when FillBehavior.Stop releases the animation. While a delay runs the base value
+        /// is the start instead, because the clock shows nothing before it begins; Completed then
+        /// writes the target. The Completed handler acts only if its own Track is still listed, so
+        /// a replaced or stopped animation finishing late changes nothing.
         /// </summary>
         void Tween(State state, Animatable target,
             DependencyProperty property, double from, double to,
@@ -163,7 +164,7 @@ namespace Cyvebex
             // reached 1.006 reverses from 1.006 rather than jumping.
             if (previous != null)
             { target.BeginAnimation(property, null); active.Remove(previous); }
-            target.SetValue(property, to);
+            target.SetValue(property, delay > 0 ? from : to);
             Track track = new Track
             { State = state, Target = target, Property = property };
             active.Add(track);
@@ -179,7 +180,10 @@ namespace Cyvebex
             animation.Completed += delegate
             {
                 if (active.Remove(track))
+                {
+                    target.SetValue(property, to);
                     target.BeginAnimation(property, null);
+                }
             };
             target.BeginAnimation(property, animation,
                 HandoffBehavior.SnapshotAndReplace);
@@ -233,7 +237,8 @@ namespace Cyvebex
 
         /// <summary>
         /// Hover scales to 1.012 and lifts by 1 pixel over 150 ms. A mouse or Space/Return press
-        /// shrinks to 0.982 and drops by 0.5 pixel over 85 ms. Release, lost capture and lost focus
+        /// shrinks to 0.982 and drops by 0.5 pixel over 85 ms. Release and lost capture return to
+        /// the hover pose while the pointer is over the button and otherwise, like lost focus,
         /// settle back to neutral.
         /// </summary>
         public void Button(Button button)
@@ -258,8 +263,13 @@ namespace Cyvebex
                 Pose(state, button.IsMouseOver ? 1.012 : 1,
                     button.IsMouseOver ? -1 : 0, 0, 180);
             };
+            // Button releases capture after the release handler has run, so this keeps the same
+            // choice between the hover pose and neutral.
             button.LostMouseCapture += delegate
-            { Pose(state, 1, 0, 0, 150); };
+            {
+                Pose(state, button.IsMouseOver ? 1.012 : 1,
+                    button.IsMouseOver ? -1 : 0, 0, 150);
+            };
             button.PreviewKeyDown += delegate(object sender, KeyEventArgs e)
             {
                 if (e.Key == Key.Space || e.Key == Key.Return)
