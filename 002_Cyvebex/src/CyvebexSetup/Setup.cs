@@ -274,7 +274,8 @@ namespace CyvebexSetup {
    installationWarnings.Clear();
    Package.CheckParents(target);
    var work=Path.Combine(Path.GetTempPath(),"Cyvebex-Setup-"+Guid.NewGuid().ToString("N"));
-   var files=Package.Extract(work);
+   // A failed extraction takes its partial copy with it, as a failed install does below.
+   List<Package.Item> files; try{ files=Package.Extract(work); }catch{ try{Directory.Delete(work,true);}catch{} throw; }
    // The backup lives inside the work folder and mirrors each relative package path.
    var backup=Path.Combine(work,"previous"); Directory.CreateDirectory(backup);
    var done=new List<string>();
@@ -302,8 +303,10 @@ namespace CyvebexSetup {
      var destination=Package.SafePath(target,changed); var old=Package.SafePath(backup,changed);
      if(File.Exists(old)) File.Copy(old,destination,true); else if(File.Exists(destination)) File.Delete(destination);
     }
-    // Rethrows the original exception, so no shortcut or startup change happens after failed file
-    // work.
+    // The work folder and its backups are deleted once restored from, so a failed attempt leaves
+    // no copy in temp. Rethrows the original exception, so no shortcut or startup change happens
+    // after failed file work.
+    try{Directory.Delete(work,true);}catch{}
     throw;
    }
    if(desk) OptionalIntegration("تعذر إنشاء اختصار سطح المكتب. يمكنك فتح رتّب بالزر أدناه.","The desktop shortcut could not be created. Use Open Cyvebex below.",()=>Shortcut(desktopLink));
