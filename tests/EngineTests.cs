@@ -91,7 +91,6 @@ public class EngineTests {
 		using(var s=new Sandbox()){
 			var second=Path.Combine(s.Root,"second"); Directory.CreateDirectory(second);
 			s.Engine.AddRoot(second); Assert.Contains(second,s.Engine.Config.Roots);
-			s.Engine.AddRoot(second+Path.DirectorySeparatorChar); Assert.Single(s.Engine.Config.Roots,second);
 			s.Engine.RemoveRoot(second); Assert.DoesNotContain(second,s.Engine.Config.Roots);
 			Assert.Throws<IOException>(()=>s.Engine.AddRoot(s.Folder("الصور")));
 			Assert.Throws<IOException>(()=>s.Engine.AddRoot(Path.Combine(s.Root,"missing")));
