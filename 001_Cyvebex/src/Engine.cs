@@ -406,8 +406,8 @@ namespace Cyvebex
             try
             {
                 Monitor.Enter(Gate, ref taken);
-                ValidateFolder(p,true);
-                if(Config.Roots.Any(r=>r.Equals(Disk.Full(p),StringComparison.OrdinalIgnoreCase)))return;
+                ValidateFolder(p,true);p=Disk.Full(p);
+                if(Config.Roots.Any(r=>r.Equals(p,StringComparison.OrdinalIgnoreCase)))return;
                 Config.Roots.Add(Disk.Full(p));Save();Restart();
             }
             finally
