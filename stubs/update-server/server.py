@@ -6,7 +6,7 @@ maker's key replace both. The crypto and the HTTPS serving are openssl's.
 
   server.py keys                         make the release key, the CA and the updates.example
                                          certificate here, and write the public key as .NET XML to
-                                         001_Cyvebex/src/ReleaseKey.xml
+                                         Cyvebex/src/ReleaseKey.xml
   server.py publish DIR INSTALLER VERSION
                                          write DIR/releases/Cyvebex-Setup-VERSION.exe and
                                          DIR/release.json, a signed envelope of {version, url,
@@ -33,7 +33,7 @@ def keys():
     openssl("genrsa", "-out", KEY, "2048")
     modulus = int(openssl("rsa", "-in", KEY, "-noout", "-modulus").decode().strip().split("=")[1], 16)
     exponent = int(re.search(r"publicExponent: (\d+)", openssl("rsa", "-in", KEY, "-noout", "-text").decode()).group(1))
-    with open(os.path.join(HERE, "..", "..", "001_Cyvebex", "src", "ReleaseKey.xml"), "w") as f:
+    with open(os.path.join(HERE, "..", "..", "Cyvebex", "src", "ReleaseKey.xml"), "w") as f:
         f.write(f"<RSAKeyValue><Modulus>{b64(modulus)}</Modulus><Exponent>{b64(exponent)}</Exponent></RSAKeyValue>\n")
     openssl("req", "-x509", "-newkey", "rsa:2048", "-nodes", "-keyout", CA_KEY, "-out", CA, "-days", "3650",
             "-subj", "/CN=Cyvebex update stand-in CA")
