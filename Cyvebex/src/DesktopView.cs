@@ -106,7 +106,7 @@ namespace Cyvebex
                         if (SHCreateItemWithParent(IntPtr.Zero, folder, itemId, ref shellItemId, out item) < 0) continue;
                         // Asks the shell item for its name in path form. Items that yield no path
                         // are skipped on the next lines.
-                        item.GetDisplayName((uint)(0x80058000), out nameValue);
+                        item.GetDisplayName(0x80058000, out nameValue);
                         string path = Marshal.PtrToStringUni(nameValue);
                         if (string.IsNullOrEmpty(path)) continue;
                         DesktopMonitor screen = MonitorAt(snapshot.Monitors, point.X, point.Y);

@@ -1565,8 +1565,8 @@ namespace Cyvebex
                 if(!native&&(Protected(image)||Disk.HasReparse(image)))throw new IOException("الصورة في مسار مستثنى أو رابط؛ اختر صورة أخرى.");
                 var dataIcons=Path.Combine(data,"icons");Directory.CreateDirectory(dataIcons);
                 var token=Guid.NewGuid().ToString("N");
-                var private_=Path.Combine(dataIcons,token+".png");var icon=Path.Combine(dataIcons,token+".ico");
-                if(native)File.WriteAllBytes(private_,WindowsFolderIcon.Png());else IconFiles.Convert(image,private_,icon);
+                var png=Path.Combine(dataIcons,token+".png");var icon=Path.Combine(dataIcons,token+".ico");
+                if(native)File.WriteAllBytes(png,WindowsFolderIcon.Png());else IconFiles.Convert(image,png,icon);
                 var ini=Path.Combine(folder,"desktop.ini");if(File.Exists(ini)&&Disk.HasReparse(ini))throw new IOException("ملف تخصيص المجلد رابط؛ لم نعدّله.");
                 var old=File.Exists(ini)?File.ReadAllText(ini):"";
                 var key=Disk.Full(folder);
@@ -1600,7 +1600,7 @@ namespace Cyvebex
                     File.SetAttributes(folder,File.GetAttributes(folder)|FileAttributes.ReadOnly);
                     IconFiles.ApplyShellIcon(folder,native?nativeLocation.Path:installed,native?nativeLocation.Index:0);
                     backup.InstalledIcon=installed;
-                    Config.Icons[category]=private_;
+                    Config.Icons[category]=png;
                     Config.NativeIcons.Remove(category);
                     if(native)Config.NativeIcons.Add(category);
                     Config.IconTheme="custom";Config.IconThemeInitialized=true;

@@ -44,9 +44,9 @@ namespace Cyvebex {
         /// is rethrown as an exception.
         /// </summary>
         public static StockFolderLocation Location() {
-            const uint normalIcon = 0x000000003;
+            const uint folderIcon = 3;
             var stock = new StockInfo { Size = (uint)Marshal.SizeOf(typeof(StockInfo)) };
-            var result = SHGetStockIconInfo(normalIcon, 0x000000000, ref stock);
+            var result = SHGetStockIconInfo(folderIcon, 0, ref stock);
             if (result < 0) Marshal.ThrowExceptionForHR(result);
             return new StockFolderLocation { Path = stock.Path, Index = stock.Index };
         }
@@ -56,14 +56,14 @@ namespace Cyvebex {
         /// </summary>
         static byte[] png;
         public static byte[] Png() {
-            const uint shellIconSize = 0x000000100; const uint normalIcon = 0x000000003;
+            const uint iconHandle = 0x100; const uint folderIcon = 3;
             // The lock ensures that concurrent first calls render the icon once and then share one
             // array.
             lock (typeof(WindowsFolderIcon))
             {
                 if (png != null) return png;
                 var stock = new StockInfo { Size = (uint)Marshal.SizeOf(typeof(StockInfo)) };
-                var result = SHGetStockIconInfo(normalIcon, shellIconSize, ref stock);
+                var result = SHGetStockIconInfo(folderIcon, iconHandle, ref stock);
                 if (result < 0) Marshal.ThrowExceptionForHR(result);
                 try
                 {
@@ -106,11 +106,11 @@ namespace Cyvebex {
             // Only existing files are read, and only if they do not start with two backslashes and
             // Disk.HasReparse reports no reparse point.
             if (full.StartsWith(@"\\", StringComparison.Ordinal) || !File.Exists(full) || Disk.HasReparse(full)) throw new IOException("تعذر قراءة ملف الأيقونات. اختر ملفًا محليًا موجودًا.");
-            const uint largeIcon = 0x000000000; IntPtr large = IntPtr.Zero;
+            const uint defaultFlags = 0; IntPtr large = IntPtr.Zero;
             try {
                 // Requests a 256-pixel large icon. A nonzero result or a null handle is treated as
                 // a missing index, and the finally block still frees any handle.
-                var result = SHDefExtractIconW(full, index, largeIcon, out large, IntPtr.Zero, 256);
+                var result = SHDefExtractIconW(full, index, defaultFlags, out large, IntPtr.Zero, 256);
                 if (result != 0 || large == IntPtr.Zero) throw new IOException("الأيقونة المحددة غير موجودة في هذا الملف. اختر أيقونة أخرى.");
                 using (var clone = (Icon)Icon.FromHandle(large).Clone())
                 using (var bitmap = clone.ToBitmap())

@@ -20,7 +20,7 @@ namespace Cyvebex {
   object link=NewLink();
   // Loads the file by absolute path, then copies each field into a 32768-character buffer whose
   // capacity caps what the shell writes; COM failures are rethrown as IOException.
-  try { Ipf(link).Load(Path.GetFullPath(path),0); var s=(IShellLinkW)link; var t=new StringBuilder(32768);var w=new StringBuilder(32768);var a=new StringBuilder(32768);var ic=new StringBuilder(32768);int iconIndex;
+  try { PersistFile(link).Load(Path.GetFullPath(path),0); var s=(IShellLinkW)link; var t=new StringBuilder(32768);var w=new StringBuilder(32768);var a=new StringBuilder(32768);var ic=new StringBuilder(32768);int iconIndex;
    s.GetPath(t,t.Capacity,IntPtr.Zero,0x4); s.GetWorkingDirectory(w,w.Capacity); s.GetArguments(a,a.Capacity); s.GetIconLocation(ic,ic.Capacity,out iconIndex);
    return new Info{Target=t.ToString(),WorkingDirectory=w.ToString(),Arguments=a.ToString(),IconPath=ic.ToString(),IconIndex=iconIndex};
   } catch(COMException e){ throw new IOException("تعذر قراءة الاختصار.",e);} finally { Marshal.FinalReleaseComObject(link); }
@@ -29,14 +29,14 @@ namespace Cyvebex {
   object link=NewLink();
   // A null description gets fixed text, the icon is set only when a path is given and always at
   // index 0, and arguments are never set.
-  try { var s=(IShellLinkW)link; s.SetPath(target); s.SetWorkingDirectory(work); s.SetDescription(description??"Cyvebex shortcut"); if(!string.IsNullOrEmpty(icon))s.SetIconLocation(icon,0); Ipf(link).Save(Path.GetFullPath(path),true); }
+  try { var s=(IShellLinkW)link; s.SetPath(target); s.SetWorkingDirectory(work); s.SetDescription(description??"Cyvebex shortcut"); if(!string.IsNullOrEmpty(icon))s.SetIconLocation(icon,0); PersistFile(link).Save(Path.GetFullPath(path),true); }
   finally { Marshal.FinalReleaseComObject(link); }
   // Read uses a fresh link object, and the stored target must equal the absolute target ignoring
   // case, so C:\App\Cyvebex.exe read back as c:\app\cyvebex.exe passes.
   if(!File.Exists(path)||!string.Equals(Read(path).Target,Path.GetFullPath(target),StringComparison.OrdinalIgnoreCase))throw new IOException("تعذر التحقق من الاختصار.");
  }
  static object NewLink(){try{ return Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("00021401-0000-0000-C000-000000000046"))); } catch(COMException e){ throw new IOException("تعذر فتح خدمة اختصارات ويندوز.",e); } }
- static System.Runtime.InteropServices.ComTypes.IPersistFile Ipf(object l)=>(System.Runtime.InteropServices.ComTypes.IPersistFile)l;
+ static System.Runtime.InteropServices.ComTypes.IPersistFile PersistFile(object l)=>(System.Runtime.InteropServices.ComTypes.IPersistFile)l;
  /// <summary>
  /// Keep every method in COM vtable order, unused ones included, since calls go by slot position,
  /// not by name.
