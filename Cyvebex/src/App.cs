@@ -88,7 +88,7 @@ namespace Cyvebex
             check.IsEnabled = !updateBusy;
             var stack = Stack(
                 Text("تحديث", 20, "#15263B"),
-                Text(T("الإصدار الحالي:") + " 1.0.1", 14, "#15263B"),
+                Text(T("الإصدار الحالي:") + " " + ReleaseInfo.DisplayVersion, 14, "#15263B"),
                 updateLabel,
                 check);
             // availableRelease is null until a check succeeds, so a fresh start shows only the
@@ -182,7 +182,7 @@ namespace Cyvebex
         {
             var link = Btn("زيارة متجر نجمة الشمال", delegate
             {
-                Process.Start(new ProcessStartInfo("https://store.example/") { UseShellExecute = true });
+                Process.Start(new ProcessStartInfo(ReleaseInfo.StoreUrl) { UseShellExecute = true });
             });
 
             body.Children.Add(Card(Stack(
@@ -903,7 +903,7 @@ namespace Cyvebex
             {
                 {"BrandText", "رتّب"}, {"BrandTagline", "كل شيء، في مكانه"},
                 {"PrivacyTitle", "خصوصيتك محفوظة"}, {"PrivacyDescription", "يعمل على جهازك فقط،\nبدون حساب أو رفع ملفات."},
-                {"VersionText", T("الإصدار") + " 1.0.1" + " • Windows"}
+                {"VersionText", T("الإصدار") + " " + ReleaseInfo.DisplayVersion + " • Windows"}
             };
             foreach (var item in brand)
             {

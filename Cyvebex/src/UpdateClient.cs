@@ -23,7 +23,7 @@ public static class UpdateClient {
  /// <summary>
  /// Redirects are not followed, so each request stays on the host in the URI it was given.
  /// </summary>
- static HttpWebRequest Request(Uri uri){var r=(HttpWebRequest)WebRequest.Create(uri);r.AllowAutoRedirect=false;r.Timeout=20000;r.ReadWriteTimeout=30000;r.UserAgent="Cyvebex/1.0.1";return r;}
+ static HttpWebRequest Request(Uri uri){var r=(HttpWebRequest)WebRequest.Create(uri);r.AllowAutoRedirect=false;r.Timeout=20000;r.ReadWriteTimeout=30000;r.UserAgent="Cyvebex/"+ReleaseInfo.Version;return r;}
  /// <summary>
  /// Throws before a chunk would push the total past max. With max 65536 and full 8192-byte reads,
  /// eight chunks fit and the ninth fails.
@@ -37,7 +37,7 @@ public static class UpdateClient {
  public static ReleaseManifest Verify(string json,string publicKey){try{if(json==null||json.Length>65536)throw new IOException();var envelope=new JavaScriptSerializer().Deserialize<SignedRelease>(json);var payload=Convert.FromBase64String(envelope.payload);var signature=Convert.FromBase64String(envelope.signature);using(var rsa=new RSACryptoServiceProvider()){rsa.PersistKeyInCsp=false;rsa.FromXmlString(publicKey);if(!rsa.VerifyData(payload,CryptoConfig.MapNameToOID("SHA256"),signature))throw new IOException();}
 // A two-part version has Build -1, so 1.2 is rejected and 1.2.0 accepted. The URL must be https on
 // port 443 under /releases/ and end in .exe, with no user info, query or fragment.
-var release=new JavaScriptSerializer().Deserialize<ReleaseManifest>(Encoding.UTF8.GetString(payload));Version parsed;Uri uri,expected=new Uri("https://updates.example");if(release==null||!Version.TryParse(release.version,out parsed)||parsed.Major<1||parsed.Build<0||!Uri.TryCreate(release.url,UriKind.Absolute,out uri)||uri.Scheme!="https"||uri.Host!=expected.Host||uri.Port!=443||!string.IsNullOrEmpty(uri.UserInfo)||!uri.AbsolutePath.StartsWith("/releases/",StringComparison.Ordinal)||!uri.AbsolutePath.EndsWith(".exe",StringComparison.OrdinalIgnoreCase)||!string.IsNullOrEmpty(uri.Query)||!string.IsNullOrEmpty(uri.Fragment)||release.bytes<1||release.bytes>MaxBytes||!System.Text.RegularExpressions.Regex.IsMatch(release.sha256??"","^[a-fA-F0-9]{64}$")||(release.notes??"").Length>2000)throw new IOException();return release;}catch(Exception failure){if(failure is OutOfMemoryException)throw;throw new IOException("تعذر التحقق من توقيع التحديث. لم نغيّر التطبيق.");}}
+var release=new JavaScriptSerializer().Deserialize<ReleaseManifest>(Encoding.UTF8.GetString(payload));Version parsed;Uri uri,expected=new Uri(ReleaseInfo.UpdateOrigin);if(release==null||!Version.TryParse(release.version,out parsed)||parsed.Major<1||parsed.Build<0||!Uri.TryCreate(release.url,UriKind.Absolute,out uri)||uri.Scheme!="https"||uri.Host!=expected.Host||uri.Port!=443||!string.IsNullOrEmpty(uri.UserInfo)||!uri.AbsolutePath.StartsWith("/releases/",StringComparison.Ordinal)||!uri.AbsolutePath.EndsWith(".exe",StringComparison.OrdinalIgnoreCase)||!string.IsNullOrEmpty(uri.Query)||!string.IsNullOrEmpty(uri.Fragment)||release.bytes<1||release.bytes>MaxBytes||!System.Text.RegularExpressions.Regex.IsMatch(release.sha256??"","^[a-fA-F0-9]{64}$")||(release.notes??"").Length>2000)throw new IOException();return release;}catch(Exception failure){if(failure is OutOfMemoryException)throw;throw new IOException("تعذر التحقق من توقيع التحديث. لم نغيّر التطبيق.");}}
  /// <summary>
  /// Reads the key XML embedded as a manifest resource under that name.
  /// </summary>
@@ -46,11 +46,11 @@ var release=new JavaScriptSerializer().Deserialize<ReleaseManifest>(Encoding.UTF
  /// TLS 1.2 is added to the enabled protocols, and the body is capped at 65536 bytes, matching
  /// Verify's length limit.
  /// </summary>
- public static ReleaseManifest Check(){ServicePointManager.SecurityProtocol|=SecurityProtocolType.Tls12;using(var response=(HttpWebResponse)Request(new Uri("https://updates.example/release.json")).GetResponse())using(var stream=response.GetResponseStream())return Verify(Encoding.UTF8.GetString(ReadLimited(stream,65536)),PublicKey());}
+ public static ReleaseManifest Check(){ServicePointManager.SecurityProtocol|=SecurityProtocolType.Tls12;using(var response=(HttpWebResponse)Request(new Uri(ReleaseInfo.UpdateOrigin+"/release.json")).GetResponse())using(var stream=response.GetResponseStream())return Verify(Encoding.UTF8.GetString(ReadLimited(stream,65536)),PublicKey());}
  /// <summary>
  /// An equal version, 1.0.1, is not newer, so Download refuses to reinstall the running release.
  /// </summary>
- public static bool IsNewer(ReleaseManifest release){return new Version(release.version)>new Version("1.0.1");}
+ public static bool IsNewer(ReleaseManifest release){return new Version(release.version)>new Version(ReleaseInfo.Version);}
  /// <summary>
  /// Progress fires at most every 250 ms and only on a changed percent. For example, 30000000 of
  /// 60000000 bytes gives 50. Both Content-Length and the running total are checked against
